@@ -89,7 +89,7 @@ namespace WinChrome.Tests
         {
             Environment.SetEnvironmentVariable("USB_PRINTER", null);
 
-            Exception e = Assert.Throws<Exception>(() => new XP58SeriesPrinter().Print(Program.ToV8Value(new object[] { "x" })));
+            Exception e = Assert.Throws<Exception>(() => Print(new object[] { "x" }));
             Assert.Equal("打开USB失败，请插入USB打印机!", e.Message);
         }
 
