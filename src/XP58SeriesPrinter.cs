@@ -100,108 +100,116 @@ namespace WinChrome
             {
                 throw new Exception("打开USB失败，请插入USB打印机!");
             }
-            Console.WriteLine("Content Lenght:" + content.ArrayLength);
-
-            int wLen = 0;
-            for (int i = 0; i < content.ArrayLength; i++)
+            try
             {
-                // Size, weight and alignment are reset before every entry, so a style never
-                // carries over from the previous line.
-                WriteUsb(this.hUsb, small, small.Count(), ref wLen);
-                WriteUsb(this.hUsb, regular, regular.Count(), ref wLen);
-                WriteUsb(this.hUsb, alignLeft, alignLeft.Count(), ref wLen);
+                Console.WriteLine("Content Lenght:" + content.ArrayLength);
+
+                int wLen = 0;
+                for (int i = 0; i < content.ArrayLength; i++)
+                {
+                    // Size, weight and alignment are reset before every entry, so a style never
+                    // carries over from the previous line.
+                    WriteUsb(this.hUsb, small, small.Count(), ref wLen);
+                    WriteUsb(this.hUsb, regular, regular.Count(), ref wLen);
+                    WriteUsb(this.hUsb, alignLeft, alignLeft.Count(), ref wLen);
                 
-                Chromium.Remote.CfrV8Value line = content.GetValue(i);
-                if (line.IsString)
-                {
-                    Console.WriteLine("print text:" + line.StringValue);
-                    // A plain string entry always gets a line break.
-                    PrintLine(line.StringValue + "\r\n");
-                }
-                else if (line.IsArray)
-                {
-                    bool isQrCode = false;
-                    bool isNoLine = false;
-                    bool isCutPaper = false;
-                    string text = "";
-                    for (int j = 0; j < line.ArrayLength; j++)
+                    Chromium.Remote.CfrV8Value line = content.GetValue(i);
+                    if (line.IsString)
                     {
-                        // Only the first item is text. Style names that are not recognised are
-                        // ignored.
-                        if (j == 0)
+                        Console.WriteLine("print text:" + line.StringValue);
+                        // A plain string entry always gets a line break.
+                        PrintLine(line.StringValue + "\r\n");
+                    }
+                    else if (line.IsArray)
+                    {
+                        bool isQrCode = false;
+                        bool isNoLine = false;
+                        bool isCutPaper = false;
+                        string text = "";
+                        for (int j = 0; j < line.ArrayLength; j++)
                         {
-                            //print text
-                            text = line.GetValue(j).StringValue;
+                            // Only the first item is text. Style names that are not recognised are
+                            // ignored.
+                            if (j == 0)
+                            {
+                                //print text
+                                text = line.GetValue(j).StringValue;
                             
+                            }
+                            else
+                            {
+                                // Style bytes are sent as soon as they are read, even for a QR code or
+                                // a cut, so they already apply when the entry is handled.
+                                string style = line.GetValue(j).StringValue;
+                                if (style.Equals("bold"))
+                                {
+                                    WriteUsb(this.hUsb, bold, bold.Count(), ref wLen);
+                                }
+                                else if (style.Equals("big"))
+                                {
+                                    WriteUsb(this.hUsb, big, big.Count(), ref wLen);
+                                }
+                                else if (style.Equals("flat"))
+                                {
+                                    WriteUsb(this.hUsb, flat, flat.Count(), ref wLen);
+                                }
+                                else if (style.Equals("tall"))
+                                {
+                                    WriteUsb(this.hUsb, tall, tall.Count(), ref wLen);
+                                }
+                                else if(style.Equals("qrcode")){
+                                    isQrCode = true;
+                                
+                                }
+                                else if (style.Equals("cutpaper")){
+                                    isCutPaper = true;
+
+                                }
+                                else if (style.Equals("nowrap"))
+                                {
+                                    isNoLine = true;
+
+                                }
+                            }
+                        }
+                        // qrcode wins over cutpaper, and in both cases the text is never printed as
+                        // text. With cutpaper, the text item is not used at all.
+                        if (isQrCode)
+                        {
+                            int size = resize(58);
+                            using (Bitmap qrCode = DriverPrint.GenByZXingNet(text,size))
+                            {
+                                PrintBitmap(qrCode);
+                            }
+                        }
+                        else if (isCutPaper)
+                        {
+                            Console.WriteLine("切纸");
+                            WriteUsb(this.hUsb, cutPaper, cutPaper.Count(), ref wLen);
                         }
                         else
                         {
-                            // Style bytes are sent as soon as they are read, even for a QR code or
-                            // a cut, so they already apply when the entry is handled.
-                            string style = line.GetValue(j).StringValue;
-                            if (style.Equals("bold"))
+                            Console.WriteLine("print text:" + text);
+                            // With nowrap, no line break is added, so the next entry continues on the
+                            // same printed line.
+                            if (!isNoLine)
                             {
-                                WriteUsb(this.hUsb, bold, bold.Count(), ref wLen);
+                                text += "\r\n";
                             }
-                            else if (style.Equals("big"))
-                            {
-                                WriteUsb(this.hUsb, big, big.Count(), ref wLen);
-                            }
-                            else if (style.Equals("flat"))
-                            {
-                                WriteUsb(this.hUsb, flat, flat.Count(), ref wLen);
-                            }
-                            else if (style.Equals("tall"))
-                            {
-                                WriteUsb(this.hUsb, tall, tall.Count(), ref wLen);
-                            }
-                            else if(style.Equals("qrcode")){
-                                isQrCode = true;
-                                
-                            }
-                            else if (style.Equals("cutpaper")){
-                                isCutPaper = true;
-
-                            }
-                            else if (style.Equals("nowrap"))
-                            {
-                                isNoLine = true;
-
-                            }
+                            PrintLine(text);
                         }
-                    }
-                    // qrcode wins over cutpaper, and in both cases the text is never printed as
-                    // text. With cutpaper, the text item is not used at all.
-                    if (isQrCode)
-                    {
-                        int size = resize(58);
-                        PrintBitmap(DriverPrint.GenByZXingNet(text,size));
-                    }
-                    else if (isCutPaper)
-                    {
-                        Console.WriteLine("切纸");
-                        WriteUsb(this.hUsb, cutPaper, cutPaper.Count(), ref wLen);
-                    }
-                    else
-                    {
-                        Console.WriteLine("print text:" + text);
-                        // With nowrap, no line break is added, so the next entry continues on the
-                        // same printed line.
-                        if (!isNoLine)
-                        {
-                            text += "\r\n";
-                        }
-                        PrintLine(text);
                     }
                 }
+                // Two line feeds follow the last entry.
+                WriteUsb(this.hUsb, newLine, newLine.Count(), ref wLen);
+                WriteUsb(this.hUsb, newLine, newLine.Count(), ref wLen);
             }
-            // Two line feeds follow the last entry.
-            WriteUsb(this.hUsb, newLine, newLine.Count(), ref wLen);
-            WriteUsb(this.hUsb, newLine, newLine.Count(), ref wLen);
-            
-            // The handle is compared with -1 through its string form, the same test used in
-            // OpenPort.
-            if ("-1" != this.hUsb.ToString()) CloseUsb(this.hUsb);
+            finally
+            {
+                // The handle is compared with -1 through its string form, the same test used in
+                // OpenPort.
+                if ("-1" != this.hUsb.ToString()) CloseUsb(this.hUsb);
+            }
         }
 
         

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using Xunit;
 using ZXing;
@@ -34,6 +35,17 @@ namespace WinChrome.Tests
         {
             new XP58SeriesPrinter().Print(Program.ToV8Value(receipt));
             return File.ReadAllBytes(printerFile);
+        }
+
+        [DllImport("libc")]
+        static extern int readlink(string path, byte[] target, int size);
+
+        // Whether this process still holds a handle on the stand-in printer's file.
+        bool PrinterIsOpen()
+        {
+            byte[] target = new byte[4096];
+            return Directory.GetFiles("/proc/self/fd").Any(fd => readlink(fd, target, target.Length) is int n && n > 0
+                && Encoding.UTF8.GetString(target, 0, n) == printerFile);
         }
 
         static byte[] Bytes(params object[] parts)
@@ -76,6 +88,10 @@ namespace WinChrome.Tests
                 }
                 Assert.Equal("https://example.com/订单/1", new BarcodeReader().Decode(printed).Text);
             }
+
+            // Text too long for a QR code fails the print, and the printer is closed all the same.
+            Assert.ThrowsAny<Exception>(() => Print(new object[] { new object[] { new string('9', 8000), "qrcode" } }));
+            Assert.False(PrinterIsOpen());
         }
 
         [Fact]
