@@ -7,7 +7,6 @@ using System.Drawing.Imaging;
 using System.Drawing;
 using System.Threading;
 using System.IO.Ports;
-#region 基本枚举结果
 
 namespace WinChrome
 {
@@ -48,6 +47,7 @@ namespace WinChrome
 
         public byte[] cutPaper = { 0x1d, 0x56, 0x42, 0x0c};
 
+        #region 基本枚举结果
         /// <summary>
         /// 打印机命令
         /// </summary>
