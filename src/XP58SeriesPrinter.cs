@@ -176,8 +176,7 @@ namespace WinChrome
                         // text. With cutpaper, the text item is not used at all.
                         if (isQrCode)
                         {
-                            int size = resize(58);
-                            using (Bitmap qrCode = DriverPrint.GenByZXingNet(text,size))
+                            using (Bitmap qrCode = DriverPrint.GenByZXingNet(text,MillimetresToPixels(58)))
                             {
                                 PrintBitmap(qrCode);
                             }
@@ -213,12 +212,11 @@ namespace WinChrome
         }
 
         
-        private int resize(int value)
+        private int MillimetresToPixels(int value)
         {
-            // 58 * 100 is computed as an integer before the float divide, so resize(58) gives 5800
-            // / 25.4 = 228.3, truncated to 228 pixels.
-            float rsize = value * 100 / 25.4f;
-            return (int)rsize;
+            // 58 * 100 is computed as an integer before the float divide, so MillimetresToPixels(58)
+            // gives 5800 / 25.4 = 228.3, truncated to 228 pixels.
+            return (int)(value * 100 / 25.4f);
         }
 
         public void PrintBitmap(Bitmap bmp)
