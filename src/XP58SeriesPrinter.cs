@@ -27,10 +27,10 @@ namespace WinChrome
         public static extern IntPtr OpenComA(string comn, int baud);
 
         [DllImport("JsUsbDll.dll", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
-        public static extern int CloseCom(IntPtr hUsb);
+        public static extern int CloseCom(IntPtr hCom);
 
         [DllImport("JsUsbDll.dll", CharSet = CharSet.Auto, CallingConvention = CallingConvention.StdCall)]
-        public static extern int WriteCom(IntPtr hUsb, string sendBuffer, int bufferSize, ref int sendCount);
+        public static extern int WriteCom(IntPtr hCom, string sendBuffer, int bufferSize, ref int sendCount);
 
         public byte[] bold = { 0x1b, 0x45, 0x01 };
         public byte[] regular = { 0x1b, 0x45, 0x00 };
